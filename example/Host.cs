@@ -130,12 +130,14 @@ public sealed class Host : IDisposable
 
     private static float Yaw(Vector3 forward) => Mathf.DeltaAngle(0, (float)Math.Atan2(forward.x, forward.z) * Mathf.Rad2Deg);
 
-    /// <summary>The speed is the horizontal distance covered in the last frame, per second.</summary>
+    /// <summary>The horizontal distance covered in the last frame, per second.</summary>
+    public float Speed { get { Vector3 moved = Player.transform.position - lastPosition; moved.y = 0; return moved.magnitude / Delta; } }
+
     public string Status()
     {
-        Vector3 pos = Player.transform.position, moved = pos - lastPosition; moved.y = 0;
+        Vector3 pos = Player.transform.position;
         return string.Format(CultureInfo.InvariantCulture, "t={0:F2} pos={1} speed={2:F2} grounded={3} crouch={4} height={5:F2} stamina={6:F2} health={7} roll={8:F2} emote={9} hips={10:F2}",
-            Time.time, pos, moved.magnitude / Delta, Player.thisController.isGrounded, Player.isCrouching, Player.thisController.height, Player.sprintMeter, Player.health,
+            Time.time, pos, Speed, Player.thisController.isGrounded, Player.isCrouching, Player.thisController.height, Player.sprintMeter, Player.health,
             Mathf.DeltaAngle(0, Player.gameplayCamera.transform.localEulerAngles.z), CustomEmotesAPI.localMapper?.currentClipName ?? "-", Yaw(Hips.forward));
     }
 
