@@ -64,6 +64,7 @@ namespace BepInEx.Configuration
     {
         private readonly string path;
         private readonly Dictionary<string, Dictionary<string, string>> values = new Dictionary<string, Dictionary<string, string>>();
+        private readonly Dictionary<(string, string), object> entries = new Dictionary<(string, string), object>();
         private readonly Dictionary<(string, string), Func<string>> bound = new Dictionary<(string, string), Func<string>>();
         private readonly Dictionary<(string, string), string> descriptions = new Dictionary<(string, string), string>();
 
@@ -81,13 +82,15 @@ namespace BepInEx.Configuration
 
         private Dictionary<string, string> Section(string name) => values.TryGetValue(name, out var s) ? s : values[name] = new Dictionary<string, string>();
 
+        /// <summary>Binding a setting again gives the entry bound first.</summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description = null)
         {
+            if (entries.TryGetValue((section, key), out object existing)) return (ConfigEntry<T>)existing;
             TypeConverter converter = TypeDescriptor.GetConverter(typeof(T)); T value = defaultValue;
             if (Section(section).TryGetValue(key, out string text))
                 try { value = (T)converter.ConvertFromString(null, CultureInfo.InvariantCulture, text); }
                 catch (Exception) { Logging.Logger.CreateLogSource("Config").LogWarning($"{section}.{key}: '{text}' is not a {typeof(T).Name}; using {defaultValue}"); }
-            var entry = new ConfigEntry<T>(value);
+            var entry = new ConfigEntry<T>(value); entries[(section, key)] = entry;
             bound[(section, key)] = () => converter.ConvertToString(null, CultureInfo.InvariantCulture, entry.Value);
             if (description != null) descriptions[(section, key)] = description;
             Section(section)[key] = bound[(section, key)]();

@@ -7,6 +7,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using BepInEx.Configuration;
 using GameNetcodeStuff;
 using UnityEngine;
 using Xunit;
@@ -35,6 +36,20 @@ public sealed class Scene : IDisposable
     public string Log => log.ToString();
     public void Step(int frames, params string[] keys) => Host.Step(frames, keys);
     public void Dispose() { Host.Dispose(); Console.SetOut(console); }
+
+    /// <summary>Sets one of the plugin's settings until the returned scope ends.</summary>
+    public static IDisposable Set<T>(string section, string key, T value)
+    {
+        ConfigEntry<T> entry = LethalParkour.Mod.Config.Bind(section, key, value); T old = entry.Value; entry.Value = value;
+        return new Scope(() => entry.Value = old);
+    }
+
+    private sealed class Scope : IDisposable
+    {
+        private readonly Action end;
+        public Scope(Action end) { this.end = end; }
+        public void Dispose() => end();
+    }
 
     /// <summary>
     /// Runs the built example in a folder of its own with these settings (the settings file's text)

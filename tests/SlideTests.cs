@@ -7,8 +7,6 @@ using Xunit;
 
 public class SlideTests
 {
-    private static LethalParkour Mod => LethalParkour.Mod;
-
     private static void StartSlide(Scene s, int frames)
     {
         s.Step(40, "W", "LeftShift"); s.Step(frames, "W", "LeftShift", "C");
@@ -70,8 +68,7 @@ public class SlideTests
         s.Step(40, "W"); s.Step(5, "W", "C");
         Assert.Contains("Slide: activation rejected", s.Log);
         Assert.Equal(0, WallRun.AnimationState);
-        float minimum = Mod.SlideMinRun.Value; Mod.SlideMinRun.Value = 12;
-        try { StartSlide(s, 5); } finally { Mod.SlideMinRun.Value = minimum; }
+        using (Scene.Set("Sliding", "MinimumRunSpeed", 12f)) StartSlide(s, 5);
         Assert.DoesNotContain("Slide: started", s.Log);
     }
 
@@ -79,8 +76,7 @@ public class SlideTests
     public void OnePressGivesOneSlide()
     {
         using var s = new Scene();
-        float friction = Mod.SlideFriction.Value; Mod.SlideFriction.Value = 30;
-        try { StartSlide(s, 60); } finally { Mod.SlideFriction.Value = friction; }
+        using (Scene.Set("Sliding", "Friction", 30f)) StartSlide(s, 60);
         Assert.Contains("Slide: ended", s.Log);
         Assert.Equal(0, WallRun.AnimationState);
         Assert.Single(Regex.Matches(s.Log, "Slide: started"));

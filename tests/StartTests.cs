@@ -15,4 +15,12 @@ public class StartTests
         Assert.Contains("Mantle jump hook found: True", log);
         Assert.Contains("loaded; crouch hook found: True", log);
     }
+
+    [Fact]
+    public void ASettingChangedInTheFileIsUsedAtTheNextStart()
+    {
+        string output = Scene.RunExample("70 W\n1 W Space\n60 W E\n", "[Controls]\nWallRunKey = E\n[Movement]\nSpeed = 12\n");
+        Assert.Contains("Started: Wall", output);
+        Assert.Contains("speed=12.00", output);
+    }
 }

@@ -7,7 +7,6 @@ using Xunit;
 
 public class WallRunTests
 {
-    private static LethalParkour Mod => LethalParkour.Mod;
     private static float Roll(Scene s) => Mathf.DeltaAngle(0, s.Player.gameplayCamera.transform.localEulerAngles.z);
 
     private static void StartRun(Scene s, int frames)
@@ -69,8 +68,7 @@ public class WallRunTests
         Assert.False(WallRun.active);
         Assert.Contains("cooldown=0.", s.Log);
 
-        float duration = Mod.Duration.Value; Mod.Duration.Value = .5f;
-        try { StartRun(s, 45); } finally { Mod.Duration.Value = duration; }
+        using (Scene.Set("Movement", "WallRunMaximumDuration", .5f)) StartRun(s, 45);
         Assert.Contains("Ended: duration limit", s.Log);
         Assert.False(WallRun.active);
     }
@@ -88,8 +86,7 @@ public class WallRunTests
         Assert.False(WallRun.active);
         s.Step(30, "LeftCtrl");
 
-        Mod.Enabled.Value = false;
-        try { StartRun(s, 20); } finally { Mod.Enabled.Value = true; }
+        using (Scene.Set("Movement", "Enabled", false)) StartRun(s, 20);
         Assert.False(WallRun.active);
     }
 
