@@ -30,9 +30,9 @@ public sealed class Host : IDisposable
     public static void Main()
     {
         GameObject plugin = StartPlugin();
-        using (var host = new Host())
-            for (string line; (line = Console.ReadLine()) != null;)
-                if (line.Trim().Length > 0) { host.Run(line); Console.WriteLine(host.Status()); }
+        var host = new Host();
+        for (string line; (line = Console.ReadLine()) != null;)
+            if (line.Trim().Length > 0) { host.Run(line); Console.WriteLine(host.Status()); }
         Object.Destroy(plugin);
     }
 

@@ -1,7 +1,7 @@
 /*
  * The plugin's sounds (src/ParkourAudio.cs), heard as the audio stand-in's "[audio]" lines: the
- * rush loop lasts as long as a surge, and [Audio] Enabled = false silences everything. The jump
- * cue of a wall jump is heard in WallRunTests.
+ * rush loop lasts as long as a surge or the plugin, and [Audio] Enabled = false silences
+ * everything. The jump cue of a wall jump is heard in WallRunTests.
  */
 using System.Text.RegularExpressions;
 using Xunit;
@@ -29,5 +29,12 @@ public class AudioTests
         s.Host.Enemy(0, -10, "beast"); s.Host.Bite(); s.Step(30);
         Assert.True(Adrenaline.AudioRushing);
         Assert.DoesNotContain("[audio]", s.Log);
+    }
+
+    [Fact]
+    public void DestroyingThePluginStopsTheLoop()
+    {
+        string output = Scene.RunExample("enemy 0 10 beast\n30 W\n");
+        Assert.EndsWith("[audio] stop parkour_rush", output.TrimEnd());
     }
 }
