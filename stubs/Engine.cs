@@ -84,8 +84,8 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// Position and rotation are kept local to the parent and the world values derived from them.
-    /// Scale is not modelled.
+    /// Position and rotation are kept local to the parent and the world values derived from them;
+    /// a new parent keeps the world pose. Scale is not modelled.
     /// </summary>
     public sealed class Transform : Component
     {
@@ -96,7 +96,7 @@ namespace UnityEngine
         public Transform parent
         {
             get => parentTransform;
-            set { parentTransform?.children.Remove(this); parentTransform = value; value?.children.Add(this); }
+            set { Vector3 p = position; Quaternion r = rotation; parentTransform?.children.Remove(this); parentTransform = value; value?.children.Add(this); position = p; rotation = r; }
         }
         public Vector3 position
         {
