@@ -27,7 +27,7 @@ namespace UnityEngine.InputSystem
     public sealed class Keyboard
     {
         private readonly Dictionary<Key, KeyControl> keys = new Dictionary<Key, KeyControl>();
-        public static Keyboard current { get; set; } = new Keyboard();
+        public static Keyboard current { get; } = new Keyboard();
         public Keyboard() { foreach (Key k in Enum.GetValues(typeof(Key))) keys[k] = new KeyControl(); }
         public KeyControl this[Key key] => keys[key];
         public KeyControl spaceKey => this[Key.Space];
@@ -41,7 +41,7 @@ namespace UnityEngine.InputSystem
 
     public sealed class Mouse
     {
-        public static Mouse current { get; set; } = new Mouse();
+        public static Mouse current { get; } = new Mouse();
         public ButtonControl leftButton { get; } = new ButtonControl();
     }
 
