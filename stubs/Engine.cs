@@ -136,6 +136,7 @@ namespace UnityEngine
     /// </summary>
     public static class Engine
     {
+        /// <summary>Kept in execution order, and in order of creation within one order.</summary>
         private static readonly List<Behaviour> behaviours = new List<Behaviour>();
         private static readonly List<Collider> colliders = new List<Collider>();
         internal static IEnumerable<Collider> Colliders => colliders.Where((c) => c.enabled && !c.destroyed);
@@ -144,7 +145,7 @@ namespace UnityEngine
         {
             if (c is Collider collider) colliders.Add(collider);
             if (!(c is Behaviour b)) return;
-            behaviours.Add(b);
+            behaviours.Insert(behaviours.FindLastIndex((x) => Order(x) <= Order(b)) + 1, b);
             Call(b, "Awake");
         }
 
@@ -161,10 +162,12 @@ namespace UnityEngine
         {
             Time.deltaTime = delta; Time.time += delta; Time.unscaledTime += delta;
             input?.Invoke();
-            Behaviour[] order = behaviours.OrderBy((b) => b.GetType().GetCustomAttribute<DefaultExecutionOrderAttribute>()?.order ?? 0).ToArray();
+            Behaviour[] order = behaviours.ToArray();
             foreach (Behaviour b in order) if (b.isActiveAndEnabled) Call(b, "Update");
             foreach (Behaviour b in order) if (b.isActiveAndEnabled) Call(b, "LateUpdate");
         }
+
+        private static int Order(Behaviour b) => b.GetType().GetCustomAttribute<DefaultExecutionOrderAttribute>()?.order ?? 0;
 
         private static void Call(Behaviour b, string message)
         {

@@ -129,7 +129,7 @@ public class AdrenalineTests
     public void SurgeFillsStaminaOnAWallAndSavesItAfter()
     {
         using var s = new Scene();
-        s.Step(70, "W"); s.Step(1, "W", "Space"); s.Step(10, "W", "Q");
+        s.StartRun(10);
         s.Player.sprintMeter = .5f;
         s.Host.Enemy(-5, 20, "beast"); s.Step(15, "W", "Q");
         Assert.True(WallRun.active);

@@ -12,9 +12,6 @@ public class AnimationTests
     private static string Emote => CustomEmotesAPI.localMapper.currentClipName;
     private static float Yaw(Transform t) => Mathf.DeltaAngle(0, t.rotation.eulerAngles.y);
 
-    private static void StartSlide(Scene s) { s.Step(40, "W", "LeftShift"); s.Step(10, "W", "LeftShift", "C"); }
-    private static void StartRun(Scene s) { s.Step(70, "W"); s.Step(1, "W", "Space"); s.Step(20, "W", "Q"); }
-
     [Fact]
     public void SlidePlaysTheSlideEmoteAndItsEndStopsIt()
     {
@@ -22,7 +19,7 @@ public class AnimationTests
         Assert.Contains("Registered wall run: parkour_wallrun_left", Scene.StartLog);
         Assert.Contains("Registered wall run: parkour_wallrun_right", Scene.StartLog);
         using var s = new Scene();
-        StartSlide(s);
+        s.StartSlide(10);
         Assert.Equal("parkour_slide", Emote);
         s.Step(2);
         Assert.Null(Emote);
@@ -35,7 +32,7 @@ public class AnimationTests
     public void WallRunPlaysThePoseOfTheWallsSide(bool invert, string pose)
     {
         using var s = new Scene();
-        using (Scene.Set("Animations", "WallRunInvertSide", invert)) StartRun(s);
+        using (Scene.Set("Animations", "WallRunInvertSide", invert)) s.StartRun(20);
         Assert.Equal(pose, Emote);
         s.Step(5);
         Assert.Null(Emote);
@@ -45,7 +42,7 @@ public class AnimationTests
     public void HipsFaceTheTravelWhileThePlayerLooksAway()
     {
         using var s = new Scene();
-        StartRun(s); s.Host.Turn(30); s.Step(10, "W", "Q");
+        s.StartRun(20); s.Host.Turn(30); s.Step(10, "W", "Q");
         Assert.Contains("Wall constraint alignment", s.Log);
         Assert.Equal(30, Yaw(s.Player.transform), 1);
         Assert.Equal(0, Yaw(s.Host.Hips), 1);
@@ -56,7 +53,7 @@ public class AnimationTests
     {
         using var s = new Scene();
         EmoteImporter.ImportEmote(new CustomEmoteParams { internalName = "wave" });
-        StartSlide(s);
+        s.StartSlide(10);
         CustomEmotesAPI.PlayAnimation("wave"); s.Step(2);
         Assert.Equal("wave", Emote);
     }

@@ -25,7 +25,7 @@ public class AudioTests
     {
         using var s = new Scene();
         using var off = Scene.Set("Audio", "Enabled", false);
-        s.Step(70, "W"); s.Step(1, "W", "Space"); s.Step(20, "W", "Q"); s.Step(1, "W", "Q", "Space");
+        s.StartRun(20); s.Step(1, "W", "Q", "Space");
         s.Host.Enemy(0, -10, "beast"); s.Host.Bite(); s.Step(30);
         Assert.True(Adrenaline.AudioRushing);
         Assert.DoesNotContain("[audio]", s.Log);

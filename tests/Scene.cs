@@ -35,6 +35,10 @@ public sealed class Scene : IDisposable
     public Vector3 Position => Player.transform.position;
     public string Log => log.ToString();
     public void Step(int frames, params string[] keys) => Host.Step(frames, keys);
+    /// <summary>Walks up beside the wall (x 1.5), jumps and holds Q for that many frames.</summary>
+    public void StartRun(int frames) { Step(70, "W"); Step(1, "W", "Space"); Step(frames, "W", "Q"); }
+    /// <summary>Sprints forward on the floor, then holds C for that many frames.</summary>
+    public void StartSlide(int frames) { Step(40, "W", "LeftShift"); Step(frames, "W", "LeftShift", "C"); }
     public void Dispose() { Host.Dispose(); Console.SetOut(console); }
 
     /// <summary>Sets one of the plugin's settings until the returned scope ends.</summary>

@@ -1,17 +1,12 @@
 /*
- * Slide, slide boost and slide jump (src/WallRun.cs), through the started plugin and the example's
- * scene: the player sprints forward on the floor and presses C.
+ * Slide, slide boost and slide jump (src/WallRun.cs), through the started plugin and the
+ * example's scene.
  */
 using System.Text.RegularExpressions;
 using Xunit;
 
 public class SlideTests
 {
-    private static void StartSlide(Scene s, int frames)
-    {
-        s.Step(40, "W", "LeftShift"); s.Step(frames, "W", "LeftShift", "C");
-    }
-
     private static void DoubleClick(Scene s)
     {
         s.Step(1, "W", "LeftShift", "C", "Click"); s.Step(3, "W", "LeftShift", "C"); s.Step(1, "W", "LeftShift", "C", "Click");
@@ -21,7 +16,7 @@ public class SlideTests
     public void SlideStartsFromASprintStaysLowSlowsAndEnds()
     {
         using var s = new Scene();
-        StartSlide(s, 30);
+        s.StartSlide(30);
         Assert.Contains("Slide: started at 10.0 m/s", s.Log);
         Assert.Equal(2, WallRun.AnimationState);
         Assert.Equal(.85f, s.Player.thisController.height, 3);
@@ -38,7 +33,7 @@ public class SlideTests
     public void BoostRaisesTheSpeedForItsStaminaCost()
     {
         using var s = new Scene();
-        StartSlide(s, 10);
+        s.StartSlide(10);
         float stamina = s.Player.sprintMeter, speed = s.Host.Speed;
         DoubleClick(s);
         Assert.Contains("Slide: boosted to", s.Log);
@@ -50,7 +45,7 @@ public class SlideTests
     public void SlideJumpLeavesTheGroundCarryingTheSpeed()
     {
         using var s = new Scene();
-        StartSlide(s, 10);
+        s.StartSlide(10);
         s.Step(1, "C", "Space");
         Assert.False(WallRun.ParkourMoving);
         s.Step(5);
@@ -68,7 +63,7 @@ public class SlideTests
         s.Step(40, "W"); s.Step(5, "W", "C");
         Assert.Contains("Slide: activation rejected", s.Log);
         Assert.Equal(0, WallRun.AnimationState);
-        using (Scene.Set("Sliding", "MinimumRunSpeed", 12f)) StartSlide(s, 5);
+        using (Scene.Set("Sliding", "MinimumRunSpeed", 12f)) s.StartSlide(5);
         Assert.DoesNotContain("Slide: started", s.Log);
     }
 
@@ -76,7 +71,7 @@ public class SlideTests
     public void OnePressGivesOneSlide()
     {
         using var s = new Scene();
-        using (Scene.Set("Sliding", "Friction", 30f)) StartSlide(s, 60);
+        using (Scene.Set("Sliding", "Friction", 30f)) s.StartSlide(60);
         Assert.Contains("Slide: ended", s.Log);
         Assert.Equal(0, WallRun.AnimationState);
         Assert.Single(Regex.Matches(s.Log, "Slide: started"));
@@ -89,7 +84,7 @@ public class SlideTests
     public void OwnCrouchIsBlockedWhileSlidingAndFreeAfter()
     {
         using var s = new Scene();
-        StartSlide(s, 5);
+        s.StartSlide(5);
         s.Player.Crouch(false);
         Assert.True(s.Player.isCrouching);
         s.Step(5);
@@ -103,7 +98,7 @@ public class SlideTests
     public void BoostIsRefusedWithoutStamina()
     {
         using var s = new Scene();
-        StartSlide(s, 10);
+        s.StartSlide(10);
         s.Player.sprintMeter = .1f;
         float speed = s.Host.Speed;
         DoubleClick(s);

@@ -1,6 +1,6 @@
 /*
  * Wall run, wall jump and camera tilt (src/WallRun.cs, src/WallCamera.cs), through the started
- * plugin and the example's scene: the player walks up beside the wall (x 1.5), jumps and holds Q.
+ * plugin and the example's scene.
  */
 using UnityEngine;
 using Xunit;
@@ -9,16 +9,11 @@ public class WallRunTests
 {
     private static float Roll(Scene s) => Mathf.DeltaAngle(0, s.Player.gameplayCamera.transform.localEulerAngles.z);
 
-    private static void StartRun(Scene s, int frames)
-    {
-        s.Step(70, "W"); s.Step(1, "W", "Space"); s.Step(frames, "W", "Q");
-    }
-
     [Fact]
     public void RunMovesAlongTheWallAndDrainsStamina()
     {
         using var s = new Scene();
-        StartRun(s, 60);
+        s.StartRun(60);
         Assert.Contains("Started: Wall", s.Log);
         Assert.True(WallRun.IsWallRunning(s.Player));
         Assert.InRange(s.Position.z, 12.5f, 15f);
@@ -30,7 +25,7 @@ public class WallRunTests
     public void WallJumpPushesOffTheWallAndPlaysTheCue()
     {
         using var s = new Scene();
-        StartRun(s, 30);
+        s.StartRun(30);
         float x = s.Position.x;
         s.Step(1, "W", "Q", "Space");
         Assert.Contains("[audio] play parkour_jump", s.Log);
@@ -45,11 +40,11 @@ public class WallRunTests
     {
         using var s = new Scene();
         s.Player.gameplayCamera.transform.localEulerAngles = new Vector3(0, 0, 5);
-        StartRun(s, 40);
+        s.StartRun(40);
         Assert.InRange(Roll(s), 19, 20.1f);
         s.Step(60);
         Assert.InRange(Roll(s), 4.99f, 5.01f);
-        StartRun(s, 40);
+        s.StartRun(40);
         WallCamera.Restore();
         Assert.InRange(Roll(s), 4.99f, 5.01f);
     }
@@ -58,17 +53,17 @@ public class WallRunTests
     public void RunEndsOnReleaseAndDurationAndWaitsTheCooldown()
     {
         using var s = new Scene();
-        StartRun(s, 20);
+        s.StartRun(20);
         s.Step(1, "W");
         Assert.Contains("Ended: key released", s.Log);
         Assert.False(WallRun.active);
 
-        StartRun(s, 35);
+        s.StartRun(35);
         s.Step(1, "W", "Q", "Space"); s.Step(5, "W", "Q");
         Assert.False(WallRun.active);
         Assert.Contains("cooldown=0.", s.Log);
 
-        using (Scene.Set("Movement", "WallRunMaximumDuration", .5f)) StartRun(s, 45);
+        using (Scene.Set("Movement", "WallRunMaximumDuration", .5f)) s.StartRun(45);
         Assert.Contains("Ended: duration limit", s.Log);
         Assert.False(WallRun.active);
     }
@@ -86,7 +81,7 @@ public class WallRunTests
         Assert.False(WallRun.active);
         s.Step(30, "LeftCtrl");
 
-        using (Scene.Set("Movement", "Enabled", false)) StartRun(s, 20);
+        using (Scene.Set("Movement", "Enabled", false)) s.StartRun(20);
         Assert.False(WallRun.active);
     }
 
@@ -100,7 +95,7 @@ public class WallRunTests
     public void SeamGraceCarriesTheRunOverAMissingWall(int frames, bool kept)
     {
         using var s = new Scene();
-        StartRun(s, 20);
+        s.StartRun(20);
         Collider wall = Physics.OverlapCapsule(new Vector3(1.75f, 1, 10), new Vector3(1.75f, 2, 10), .1f, ~0, QueryTriggerInteraction.Ignore)[0];
         wall.enabled = false;
         try { s.Step(frames, "W", "Q"); } finally { wall.enabled = true; }
