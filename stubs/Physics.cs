@@ -106,7 +106,8 @@ namespace UnityEngine
         /// <summary>
         /// Sweeps a vertical segment grown by radius. The distance along the path is convex, so its
         /// lowest point is found by ternary search and the first touch before it by bisection. A
-        /// shape that starts inside hits at distance 0 with the normal against the direction.
+        /// shape that starts inside hits at distance 0 with the normal against the direction and a
+        /// zero point; a ray that starts inside does not hit.
         /// </summary>
         private static RaycastHit[] Sweep(Vector3 bottom, float length, float radius, Vector3 direction, float maxDistance, int layerMask)
         {
@@ -114,7 +115,7 @@ namespace UnityEngine
             foreach (Collider c in Engine.Colliders.Where((c) => (layerMask & 1 << c.gameObject.layer) != 0).ToArray())
             {
                 float At(float t) => Gap(bottom + dir * t, length, c, out _, out _) - radius;
-                if (At(0) < 0) { hits.Add(new RaycastHit { collider = c, point = bottom, normal = -dir, distance = 0 }); continue; }
+                if (At(0) < 0) { if (radius > 0) hits.Add(new RaycastHit { collider = c, point = Vector3.zero, normal = -dir, distance = 0 }); continue; }
                 float lo = 0, hi = Mathf.Max(0, maxDistance);
                 for (int i = 0; i < 60; i++) { float a = lo + (hi - lo) / 3, b = hi - (hi - lo) / 3; if (At(a) <= At(b)) hi = b; else lo = a; }
                 float deepest = (lo + hi) * .5f;

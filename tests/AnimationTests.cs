@@ -2,6 +2,7 @@
  * Emote animations and body alignment (src/ParkourAnimation.cs), through the started plugin, the
  * emotes library stand-in and the example's player, whose model carries the bone mapper.
  */
+using System.Text.RegularExpressions;
 using EmotesAPI;
 using LethalEmotesAPI.ImportV2;
 using UnityEngine;
@@ -58,11 +59,13 @@ public class AnimationTests
         Assert.Equal("wave", Emote);
     }
 
-    /// <summary>Animations turned off, or no bundle: no emote plays and the slide goes on.</summary>
+    /// <summary>
+    /// Animations turned off, or no bundle (with one warning): no emote plays and the slide goes on.
+    /// </summary>
     [Theory]
-    [InlineData("[Animations]\nEnabled = false\n", true, "")]
-    [InlineData("", false, "[Warning:LethalParkour.EmotesAPI] API animation disabled")]
-    public void WithoutAnimationsTheMovementGoesOn(string settings, bool bundle, string warning)
+    [InlineData("[Animations]\nEnabled = false\n", true)]
+    [InlineData("", false)]
+    public void WithoutAnimationsTheMovementGoesOn(string settings, bool bundle)
     {
         string output = Scene.RunExample("40 W LeftShift\n10 W LeftShift C\n", settings, bundle);
         Assert.DoesNotContain("Registered", output);
@@ -70,6 +73,6 @@ public class AnimationTests
         Assert.Contains("crouch=True height=0.85", output);
         Assert.Contains("emote=-", output);
         Assert.DoesNotContain("emote=parkour", output);
-        Assert.Contains(warning, output);
+        Assert.Equal(bundle ? 0 : 1, Regex.Matches(output, @"\[Warning:LethalParkour.EmotesAPI\] API animation disabled").Count);
     }
 }

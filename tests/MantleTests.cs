@@ -47,13 +47,15 @@ public class MantleTests
         Assert.False(s.Player.thisController.isGrounded);
     }
 
+    /// <summary>A jump from any binding, through the game's Jump_performed, starts the mantle in its place.</summary>
     [Fact]
     public void JumpIsSuppressedWhileAMantleStartsAndRuns()
     {
         using var s = new Scene();
         s.Host.Turn(180); s.Step(20, "W");
-        Assert.False(WallRun.BeforeJump(s.Player));
+        s.Player.Jump_performed(default);
         Assert.Equal(3, WallRun.AnimationState);
+        Assert.True(s.Player.fallValue < GameNetcodeStuff.PlayerControllerB.JumpForce);
         s.Step(10);
         Assert.Equal(3, WallRun.AnimationState);
         Assert.False(WallRun.BeforeJump(s.Player));
