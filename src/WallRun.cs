@@ -613,7 +613,7 @@ internal static class WallRun
         {
             return false;
         }
-        if (!__instance.IsOwner || !mod.Enabled.Value || mod.MantleKey.Value != Key.Space || !Flag(__instance, "isPlayerControlled") || Flag(__instance, "isPlayerDead") || Flag(__instance, "isClimbingLadder") || Flag(__instance, "inSpecialInteractAnimation") || sliding)
+        if (!__instance.IsOwner || !mod.Enabled.Value || mod.MantleKey.Value != Key.Space && !mantling || !Flag(__instance, "isPlayerControlled") || Flag(__instance, "isPlayerDead") || Flag(__instance, "isClimbingLadder") || Flag(__instance, "inSpecialInteractAnimation") || sliding)
         {
             return true;
         }

@@ -3,6 +3,7 @@
  * and the example's scene: the player walks up to an obstacle and presses Space.
  */
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
 
 public class MantleTests
@@ -57,6 +58,17 @@ public class MantleTests
         Assert.Equal(3, WallRun.AnimationState);
         Assert.True(s.Player.fallValue < GameNetcodeStuff.PlayerControllerB.JumpForce);
         s.Step(10);
+        Assert.Equal(3, WallRun.AnimationState);
+        Assert.False(WallRun.BeforeJump(s.Player));
+    }
+
+    /// <summary>With the mantle on another key, a jump during the climb is suppressed all the same.</summary>
+    [Fact]
+    public void JumpIsSuppressedWhileMantlingOnAnotherKey()
+    {
+        using var s = new Scene();
+        using var key = Scene.Set("Controls", "MantleKey", Key.E);
+        s.Host.Turn(180); s.Step(20, "W"); s.Step(1, "E");
         Assert.Equal(3, WallRun.AnimationState);
         Assert.False(WallRun.BeforeJump(s.Player));
     }
