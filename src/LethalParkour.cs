@@ -16,7 +16,7 @@ public sealed class LethalParkour : BaseUnityPlugin
     /// <summary>
     /// Static instance is set in Awake and stays null before that.
     /// </summary>
-    internal static LethalParkour Mod; internal ConfigEntry<float> Speed, Duration, Drain, Jump, Push, Cooldown, Slide, Tilt, TiltSpeed, Adhesion, SeamGrace, MantleHeight, MantleReach, MantleSpeed;
+    internal static LethalParkour Mod; internal ConfigEntry<float> Speed, Duration, Drain, Jump, Push, Cooldown, DownwardSpeed, Tilt, TiltSpeed, Adhesion, SeamGrace, MantleHeight, MantleReach, MantleSpeed;
     internal ConfigEntry<bool> Enabled, MantleDebug, SlideDebug, WallDebug; internal ConfigEntry<float> WallReach;
     internal ConfigEntry<Key> SlideKey; internal ConfigEntry<float> BoostCost, BoostSpeed, BoostCooldown, BoostClickWindow; internal ConfigEntry<float> SlideMinRun, SlideHeight, SlideMax, SlideFriction, SlideGravity, SlideSteer;
     internal ConfigEntry<Key> RunKey, MantleKey;
@@ -39,7 +39,7 @@ public sealed class LethalParkour : BaseUnityPlugin
         SeamGrace = Config.Bind("Movement","SeamGrace",.18f);
         MantleDebug = Config.Bind("Mantle","Debug",true); MantleHeight = Config.Bind("Mantle","MaxHeight",2f); MantleReach = Config.Bind("Mantle","Reach",1.5f); MantleSpeed = Config.Bind("Mantle","Speed",5f);
         Enabled = Config.Bind("Movement","Enabled",true); Speed = Config.Bind("Movement","Speed",8f); Duration = Config.Bind("Movement","WallRunMaximumDuration",7f); Drain = Config.Bind("Movement","WallRunStaminaPerSecondV2",1f/14f); Jump = Config.Bind("Movement","JumpVelocity",7f); Push = Config.Bind("Movement","JumpAwaySpeed",5f);
-        Cooldown = Config.Bind("Movement","Cooldown",.5f); Slide = Config.Bind("Movement","DownwardSpeed",1f); Tilt = Config.Bind("Camera","TiltDegrees",15f); TiltSpeed = Config.Bind("Camera","TiltSpeed",10f);
+        Cooldown = Config.Bind("Movement","Cooldown",.5f); DownwardSpeed = Config.Bind("Movement","DownwardSpeed",1f); Tilt = Config.Bind("Camera","TiltDegrees",15f); TiltSpeed = Config.Bind("Camera","TiltSpeed",10f);
         Adhesion = Config.Bind("Movement","AdhesionSpeed",2f);
         new Harmony("belratra.lethalparkour").PatchAll(typeof(WallRun));
         new Harmony("belratra.lethalparkour.camera").PatchAll(typeof(WallCamera));

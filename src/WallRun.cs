@@ -996,7 +996,7 @@ internal static class WallRun
         normal = wallNormal;
         tangent = along.normalized;
         start = controller.transform.position;
-        Gravity(player, -Mathf.Max(0f, mod.Slide.Value));
+        Gravity(player, -Mathf.Max(0f, mod.DownwardSpeed.Value));
         wallEnergy = energyLeft;
         runningFrame = true;
     }
@@ -1100,9 +1100,9 @@ internal static class WallRun
         else if (runningFrame && active)
         {
             Vector3 drift = controller.transform.position - start;
-            // The step moves along the wall at Speed and sinks at Slide. A small push into the
-            // wall, scaled by Adhesion, keeps contact.
-            Vector3 step = (tangent * Mathf.Max(0f, mod.Speed.Value) * Adrenaline.SpeedFactor + Vector3.down * Mathf.Max(0f, mod.Slide.Value)) * Time.deltaTime;
+            // The step moves along the wall at Speed and sinks at DownwardSpeed. A small push
+            // into the wall, scaled by Adhesion, keeps contact.
+            Vector3 step = (tangent * Mathf.Max(0f, mod.Speed.Value) * Adrenaline.SpeedFactor + Vector3.down * Mathf.Max(0f, mod.DownwardSpeed.Value)) * Time.deltaTime;
             // If a side hit cuts progress along the wall below 40 % of the expected amount, the
             // body steps off the wall by up to 0.18 m and moves the rest of the distance, which
             // helps it past small edges.
@@ -1112,7 +1112,7 @@ internal static class WallRun
                 controller.Move(normal * Mathf.Min(0.18f, 4f * Time.deltaTime));
                 controller.Move(tangent * Mathf.Max(0f, mod.Speed.Value * Time.deltaTime - Vector3.Dot(controller.transform.position - start, tangent)));
             }
-            Gravity(__instance, -Mathf.Max(0f, mod.Slide.Value));
+            Gravity(__instance, -Mathf.Max(0f, mod.DownwardSpeed.Value));
             // Stamina becomes the value read in Prefix minus the drain for this frame, scaled by
             // Adrenaline.StaminaFactor, and kept within 0–1.
             stamina.SetValue(__instance, Mathf.Clamp01(wallEnergy - Mathf.Max(0f, mod.Drain.Value) * Time.deltaTime * Adrenaline.StaminaFactor));
