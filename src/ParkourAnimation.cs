@@ -31,7 +31,7 @@ internal static class ParkourAnimation
     /// requested is the last key sent to the API, compared each tick to avoid repeat requests.
     /// lockedWall keeps the side chosen when a wall run begins, until that run ends.
     /// </summary>
-    private static string key, wallLeftKey, wallRightKey, requested, lockedWall;
+    private static string slideKey, wallLeftKey, wallRightKey, requested, lockedWall;
     private static Harmony mapperPatch;
     /// <summary>
     /// One-shot flags: the hook is tried once, and alignment and warning logs print once per run or
@@ -141,8 +141,8 @@ internal static class ParkourAnimation
         // entry or the loop, and the loop always follows as the secondary clip.
         CustomEmoteParams slide = new CustomEmoteParams { primaryAnimationClips = new[] { useSlideEntry.Value ? slideStart : slideLoop }, secondaryAnimationClips = new[] { slideLoop }, internalName = "parkour_slide", displayName = "Parkour Slide", stopWhenMove = false, preventMovement = false, visible = false, allowJoining = false, forceCameraMode = false, animateHealthbar = false, thirdPerson = false, allowThirdPerson = false, willGetClaimedByDMCA = false };
         if (slide.OwnerPlugin == null) throw new Exception("Direct constructor did not resolve owner plugin");
-        EmoteImporter.ImportEmote(slide); key = slide.internalName;
-        log.LogInfo("Registered slide: " + key);
+        EmoteImporter.ImportEmote(slide); slideKey = slide.internalName;
+        log.LogInfo("Registered slide: " + slideKey);
         wallLeftKey = RegisterWall(clips.First((c) => c.name == "WallRun_Left"), "left");
         wallRightKey = RegisterWall(clips.First((c) => c.name == "WallRun_Right"), "right");
     }
@@ -181,7 +181,7 @@ internal static class ParkourAnimation
             else { lockedWall = null; RestoreVisual(); reportedAlignment = false; }
             // Wall state plays the locked side, slide state plays the slide key, and anything else
             // asks for no emote.
-            string desired = wall ? lockedWall : (valid && WallRun.AnimationState == 2 ? key : null);
+            string desired = wall ? lockedWall : (valid && WallRun.AnimationState == 2 ? slideKey : null);
             BoneMapper mapper = CustomEmotesAPI.localMapper;
             // Clearing requested makes the desired emote be requested again once a mapper appears.
             if (mapper == null) { playing = false; requested = null; return; }
