@@ -229,7 +229,7 @@ internal static class Adrenaline
         // Gives back the saving share of the stamina Update spent. For example, a drop from 0.8 to
         // 0.7 with 0.5 saving ends at 0.75. This is skipped while the wall run controls stamina
         // itself.
-        if (refund && rushing && !WallRun.ControlledWallStamina && (float)sprint.GetValue(p) is float value && value < f.stamina)
+        if (refund && rushing && !WallRun.ControlledWallStamina && sprint.GetValue(p) is float value && value < f.stamina)
             sprint.SetValue(p, Mathf.Clamp01(value + (f.stamina - value) * Mathf.Clamp01(saving.Value)));
     }
 

@@ -41,7 +41,7 @@ internal static class WallRun
     /// The player whose frames drive every static field below. It is assigned on the first owned
     /// Update and replaced, with a reset, whenever another owned player runs Update.
     /// </summary>
-    private static PlayerControllerB owner = null!;
+    private static PlayerControllerB owner;
     internal static bool active;
     /// <summary>
     /// Per-frame flags. UpdateMovementFrame clears them first, and Prefix sets at most one of them.
