@@ -98,7 +98,7 @@ internal static class Adrenaline
         if (viewport.z < cam.nearClipPlane || viewport.z > cam.farClipPlane || viewport.x < 0 || viewport.x > 1 || viewport.y < 0 || viewport.y > 1) return false;
         Vector3 offset = point - cam.transform.position;
         if (viewDistance.Value > 0 && offset.magnitude > viewDistance.Value) return false;
-        foreach (RaycastHit hit in Physics.RaycastAll(cam.transform.position, offset.normalized, offset.magnitude, ~4, QueryTriggerInteraction.Ignore))
+        foreach (RaycastHit hit in Physics.RaycastAll(cam.transform.position, offset.normalized, offset.magnitude, WallRun.Solid, QueryTriggerInteraction.Ignore))
             if (hit.collider != null && !hit.collider.transform.IsChildOf(p.transform) && !hit.collider.transform.IsChildOf(e.transform)) return false;
         return true;
     }

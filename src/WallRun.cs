@@ -23,7 +23,7 @@ using UnityEngine.InputSystem;
 internal static class WallRun
 {
     /// <summary>Every layer except Ignore Raycast.</summary>
-    private const int Solid = ~(1 << 2);
+    internal const int Solid = ~(1 << 2);
 
     /// <summary>
     /// Reflected private player members, read and written every frame. The two fall-value fields
