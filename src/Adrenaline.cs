@@ -13,7 +13,6 @@ using System.Reflection;
 using BepInEx.Configuration;
 using GameNetcodeStuff;
 using HarmonyLib;
-using Unity.Netcode;
 using UnityEngine;
 
 [HarmonyPatch(typeof(PlayerControllerB), "Update")]
