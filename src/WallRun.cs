@@ -1093,7 +1093,7 @@ internal static class WallRun
                 }
                 if (mantleStall > 0.35f)
                 {
-                    FinishMantle(__instance, controller, "blocked during " + (mantleCrossed ? "landing" : mantleRaised ? "crossing" : "lifting") + "; remaining=" + Vector3.Distance(after, target).ToString("F2"));
+                    FinishMantle(__instance, controller, "blocked during " + (mantleCrossed ? "landing" : mantleRaised ? "crossing" : "lifting") + "; remaining=" + remaining.ToString("F2"));
                 }
             }
         }
